@@ -35,7 +35,7 @@ namespace KSP.UI.Screens
     {
         private readonly Callback _onTrue;
         private readonly Callback _onFalse;
-        public bool IsOn;
+        private bool _isOn;
 
         public ApplicationLauncherButton(Callback onTrue, Callback onFalse)
         {
@@ -48,15 +48,15 @@ namespace KSP.UI.Screens
         /// </summary>
         public void Toggle()
         {
-            IsOn = !IsOn;
-            if (IsOn) _onTrue();
+            _isOn = !_isOn;
+            if (_isOn) _onTrue();
             else _onFalse();
         }
 
         public void SetFalse(bool makeCall)
         {
-            if (!IsOn) return;
-            IsOn = false;
+            if (!_isOn) return;
+            _isOn = false;
             if (makeCall) _onFalse();
         }
     }

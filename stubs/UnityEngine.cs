@@ -136,11 +136,7 @@ namespace UnityEngine
         }
     }
 
-    public class Behaviour : Component
-    {
-    }
-
-    public class MonoBehaviour : Behaviour
+    public class MonoBehaviour : Component
     {
     }
 
@@ -298,26 +294,17 @@ namespace UnityEngine
 
     public struct Vector2
     {
-        public float x;
-        public float y;
         public static readonly Vector2 zero = new Vector2();
     }
 
     public struct Vector3
     {
-        public float x;
-        public float y;
-        public float z;
         public static readonly Vector3 zero = new Vector3();
     }
 
     public struct Quaternion
     {
-        public float x;
-        public float y;
-        public float z;
-        public float w;
-        public static readonly Quaternion identity = new Quaternion { w = 1f };
+        public static readonly Quaternion identity = new Quaternion();
     }
 
     public struct Rect

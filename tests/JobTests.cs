@@ -252,12 +252,12 @@ namespace StructuralFatigue.Tests
         [Fact]
         public void ModuleWearsAnInactiveVesselOnItsOwnAndLogsItsFailure()
         {
-            string cfg = VesselCfg(PartCfg("Lead")) + VesselCfg(PartCfg("Drone"), PartCfg("Antenna", "currentFatigue = 99.5"));
+            string cfg = VesselCfg(PartCfg("Lead")) + VesselCfg(PartCfg("Drone", "currentFatigue = 49.9"), PartCfg("Antenna", "currentFatigue = 99.5"));
             using (Harness h = new Harness(cfg))
             {
                 string output = h.Run("g 6.5 2", "step " + Settle, Step);
-                // Linear: (6.5 − 4.5) × 0.35 per second, for 1 s.
-                Assert.Equal(99.3, h.Module(2).structuralIntegrity, 1e-3);
+                // Linear: (6.5 − 4.5) × 0.35 per second, for 1 s, past 50% without a warning.
+                Assert.Equal(49.4, h.Module(2).structuralIntegrity, 1e-3);
                 // Antenna fails on the 36th damaging step, 74 steps into the mission.
                 Assert.Contains("[flight log] [T+ 00:00:01] Antenna sufrió un fallo estructural catastrófico por fatiga de materiales.", output);
                 Assert.DoesNotContain("[screen]", output);
