@@ -167,18 +167,21 @@ namespace StructuralFatigue.Example
                     break;
                 case "skin":
                     IEnumerable<Part> heated = words.Length > 2 ? new[] { PartAt(words, 2) } : FlightGlobals.ActiveVessel.Parts;
-                    foreach (Part p in heated) p.skinTemperature = Number(words, 1);
+                    double kelvin = Number(words, 1);
+                    foreach (Part p in heated) p.skinTemperature = kelvin;
                     break;
                 case "throttle":
+                    float throttle = (float)Number(words, 1);
                     foreach (ModuleEngines engine in FlightGlobals.ActiveVessel.Parts.SelectMany(p => p.Modules).OfType<ModuleEngines>())
                     {
                         engine.EngineIgnited = true;
                         engine.isOperational = true;
-                        engine.finalThrust = (float)Number(words, 1) * engine.maxThrust;
+                        engine.finalThrust = throttle * engine.maxThrust;
                     }
                     break;
                 case "fuel":
-                    foreach (PartResource resource in _parts.SelectMany(p => p.Resources)) resource.amount = Number(words, 1) * resource.maxAmount;
+                    double fill = Number(words, 1);
+                    foreach (PartResource resource in _parts.SelectMany(p => p.Resources)) resource.amount = fill * resource.maxAmount;
                     break;
                 case "warp":
                     TimeWarp.CurrentRate = (float)Number(words, 1);
