@@ -469,11 +469,10 @@ public class PartModule : MonoBehaviour
     /// </summary>
     public void Load(ConfigNode node)
     {
-        foreach (BaseField field in Fields)
+        foreach (FieldInfo f in GetType().GetFields())
         {
-            string text = node.GetValue(field.name);
-            if (text == null) continue;
-            FieldInfo f = GetType().GetField(field.name);
+            string text = node.GetValue(f.Name);
+            if (text == null || !Attribute.IsDefined(f, typeof(KSPField))) continue;
             f.SetValue(this, Convert.ChangeType(text, f.FieldType, CultureInfo.InvariantCulture));
         }
     }
