@@ -116,7 +116,8 @@ namespace StructuralFatigue
                 return;
 
             // HideAndDontSave keeps the instance out of saves and from being unloaded on scene
-            // changes.
+            // changes, so the one being replaced is destroyed here.
+            if (_profileAsset != null) UnityEngine.Object.Destroy(_profileAsset);
             _profileAsset = ScriptableObject.CreateInstance<StructuralFatigueProfileAsset>();
             _profileAsset.hideFlags = HideFlags.HideAndDontSave;
             _cachedProfilesByIndex = new MaterialProfileData[MaterialClassCount];
