@@ -25,7 +25,7 @@ namespace StructuralFatigue
         /// <summary>
         /// Part highlighted from the list; cleared when the window closes.
         /// </summary>
-        private Part _hoveredPinPart = null;
+        private Part _pinnedPart = null;
 
         // Cache para strings para evitar alojamiento de garbage / gc
         private readonly StringBuilder _sb = new StringBuilder(256);
@@ -33,8 +33,8 @@ namespace StructuralFatigue
         private string _cachedHeaderLine2 = string.Empty;
         private float _nextRefreshTime = 0f;
 
-		private KSP.UI.Screens.ApplicationLauncherButton _appButton;
-		private Texture2D _launcherIconTex;
+        private ApplicationLauncherButton _appButton;
+        private Texture2D _launcherIconTex;
 
         // GUI Styles
         private GUIStyle _windowStyle;
@@ -129,7 +129,7 @@ namespace StructuralFatigue
         private void OnToolbarToggleOff()
         {
             _isWindowOpen = false;
-            ClearHoverPin();
+            ClearPinnedPart();
         }
 
         /// <summary>
@@ -266,7 +266,7 @@ namespace StructuralFatigue
                 // SetFalse(false) switches the toolbar button off without calling
                 // OnToolbarToggleOff, so the pin is cleared here directly.
                 if (_appButton != null) _appButton.SetFalse(false);
-                ClearHoverPin();
+                ClearPinnedPart();
             }
             GUILayout.EndHorizontal();
 
@@ -363,31 +363,31 @@ namespace StructuralFatigue
         private void TogglePinPart(Part target)
         {
             // Unpins the previous part before pinning another.
-            if (_hoveredPinPart != null && _hoveredPinPart != target)
+            if (_pinnedPart != null && _pinnedPart != target)
             {
-                _hoveredPinPart.SetHighlightDefault();
+                _pinnedPart.SetHighlightDefault();
             }
 
             // Clicking the pinned row again unpins it.
-            if (_hoveredPinPart == target)
+            if (_pinnedPart == target)
             {
                 target.SetHighlightDefault();
-                _hoveredPinPart = null;
+                _pinnedPart = null;
             }
             else
             {
-                _hoveredPinPart = target;
-                _hoveredPinPart.SetHighlightColor(new Color(0.2f, 0.9f, 1.0f, 1.0f));
-                _hoveredPinPart.SetHighlight(true, false);
+                _pinnedPart = target;
+                _pinnedPart.SetHighlightColor(new Color(0.2f, 0.9f, 1.0f, 1.0f));
+                _pinnedPart.SetHighlight(true, false);
             }
         }
 
-        private void ClearHoverPin()
+        private void ClearPinnedPart()
         {
-            if (_hoveredPinPart != null)
+            if (_pinnedPart != null)
             {
-                _hoveredPinPart.SetHighlightDefault();
-                _hoveredPinPart = null;
+                _pinnedPart.SetHighlightDefault();
+                _pinnedPart = null;
             }
         }
 
