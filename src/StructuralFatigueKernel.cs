@@ -390,7 +390,7 @@ namespace StructuralFatigue
                 // Referencias de vibración de motor
                 if (p.Modules != null)
                 {
-                    for (int mm = p.Modules.Count, k = 0; k < mm; k++)
+                    for (int moduleCount = p.Modules.Count, k = 0; k < moduleCount; k++)
                     {
                         ModuleEngines e = p.Modules[k] as ModuleEngines;
                         if (e != null)
@@ -540,7 +540,7 @@ namespace StructuralFatigue
             float sumIntegrity = 0f;
             // Failed parts also count, adding zero to the sum, so they pull the mean down. For
             // example, parts at 90 and 60 plus one failed part give a mean of 50.
-            int successfulCount = 0;
+            int countedParts = 0;
             float worstIntegrity = 100f;
             string worstTitle = "-";
             float maxSkinTemp = 0f;
@@ -569,7 +569,7 @@ namespace StructuralFatigue
                 if (module.hasFailed)
                 {
                     // The last failed part in list order is reported as the worst.
-                    successfulCount++;
+                    countedParts++;
                     worstIntegrity = 0f;
                     worstTitle = entry.cachedTitle;
                     entry.lastInstantStressRate = 0f;
@@ -702,7 +702,7 @@ namespace StructuralFatigue
 
                 float currentIntegrity = module.structuralIntegrity;
                 sumIntegrity += currentIntegrity;
-                successfulCount++;
+                countedParts++;
                 if (currentIntegrity < worstIntegrity)
                 {
                     worstIntegrity = currentIntegrity;
@@ -711,7 +711,7 @@ namespace StructuralFatigue
             }
 
             VesselPeakSkinTempK = maxSkinTemp;
-            VesselMeanIntegrity = successfulCount > 0 ? (sumIntegrity / successfulCount) : 100f;
+            VesselMeanIntegrity = countedParts > 0 ? (sumIntegrity / countedParts) : 100f;
             VesselWorstIntegrity = worstIntegrity;
             VesselWorstPartTitle = worstTitle;
         }
@@ -813,9 +813,9 @@ namespace StructuralFatigue
             if (p.attachJoint != null)
             {
                 // Infinity means no limit on that axis.
-                float selectF = module.originalJointBreakForce > 0f ? (module.originalJointBreakForce * finalMultiplier) : float.PositiveInfinity;
-                float selectT = module.originalJointBreakTorque > 0f ? (module.originalJointBreakTorque * finalMultiplier) : float.PositiveInfinity;
-                p.attachJoint.SetBreakingForces(selectF, selectT);
+                float jointForce = module.originalJointBreakForce > 0f ? (module.originalJointBreakForce * finalMultiplier) : float.PositiveInfinity;
+                float jointTorque = module.originalJointBreakTorque > 0f ? (module.originalJointBreakTorque * finalMultiplier) : float.PositiveInfinity;
+                p.attachJoint.SetBreakingForces(jointForce, jointTorque);
             }
 
             entry.lastAppliedMultiplier = finalMultiplier;
