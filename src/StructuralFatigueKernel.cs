@@ -438,7 +438,7 @@ namespace StructuralFatigue
                     entry.cachedTitle = !string.IsNullOrEmpty(p.name) ? p.name : "Componente";
                 }
 
-                // Capturar resistencias de ruptura balística originales de F1
+                // Capturar resistencias de ruptura balística originales
                 CaptureOriginalStrengthsIfNeeded(entry);
                 // Forced, so each part gets its profile-based limits straight after a rebuild.
                 ApplyStrengthWeakening(entry, true);
@@ -555,7 +555,7 @@ namespace StructuralFatigue
                 StructuralFatigueModule module = entry.module;
                 Part pPart = entry.part;
 
-                // Joint save para gabinetes acoplados post-spawn
+                // Joint save para piezas acopladas post-spawn
                 if (!module.hasSavedJointStrength && pPart.parent != null && pPart.attachJoint != null)
                 {
                     // Late capture for parts whose joint appeared after spawn.

@@ -5,7 +5,7 @@ using UnityEngine;
 namespace StructuralFatigue
 {
     // ======================================
-    // 1. PARTMODULE MAESTRO PARA PIEZAS KSP
+    // PARTMODULE MAESTRO PARA PIEZAS KSP
     // ======================================
     public class StructuralFatigueModule : PartModule
     {
@@ -180,7 +180,7 @@ namespace StructuralFatigue
 
             UpdateStatusUI();
 
-            // Aplicar debilitamiento colapsable y registrar tooltips en F1
+            // Aplicar debilitamiento colapsable
             if (!hasFailed)
             {
                 // Forced so the part's own limits are replaced by the scaled ones even when the
@@ -441,7 +441,7 @@ namespace StructuralFatigue
                 // default threshold, so there is no jerk damage.
                 jerk = Mathf.Abs(currentG - lastG) / fixedDeltaTime;
 
-                // Amortiguar picos source warp acelerado cuando seguimos en modo fisico
+                // Amortiguar picos por warp acelerado cuando seguimos en modo fisico
                 if (TimeWarp.fetch != null && TimeWarp.WarpMode == TimeWarp.Modes.LOW && TimeWarp.CurrentRate > 1.01f)
                 {
                     // With the default 0.35, a 100 G/s spike counts as 35.
@@ -736,7 +736,7 @@ namespace StructuralFatigue
                     ScreenMessageStyle.UPPER_LEFT);
             }
 
-            // Efectuar desprendimiento estructural y colapso forzado de la sección pot KSP bajo protección estricta de excepciones
+            // Efectuar desprendimiento estructural y colapso forzado de la sección por KSP bajo protección estricta de excepciones
             try
             {
                 if (part != null)
